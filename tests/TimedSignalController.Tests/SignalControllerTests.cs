@@ -77,7 +77,7 @@ namespace TimedSignalController.Tests
             sectionManager.PreTrainSectionIndex = 4;
             Assert.Equal(new[] { 2, 2, 2, 2 }, new[] { Tick(50, 2), Tick(50, 2), Tick(50, 2), Tick(50, 2) });
             sectionManager.PreTrainSectionIndex = 3;
-            Assert.Equal(4, Tick(150, 2));
+            Assert.Equal(4, Tick(50, 2));
         }
 
         [Fact]
