@@ -33,10 +33,11 @@ namespace BveHost
             bveHacker.CreateScenario(new Scenario { SectionManager = sectionManager, LocationManager = locationManager, Route = route });
 
             TimeSpan step = TimeSpan.FromMilliseconds(50);
-            for (int tick = 1; tick * step.TotalSeconds <= double.Parse(args[4]); tick++)
+            double speed = double.Parse(args[3]) / 3.6, seconds = double.Parse(args[4]);
+            for (int tick = 1; tick * step.TotalSeconds <= seconds; tick++)
             {
                 Thread.Sleep(step);
-                locationManager.Location += double.Parse(args[3]) / 3.6 * step.TotalSeconds;
+                locationManager.Location += speed * step.TotalSeconds;
                 plugin.Tick(step);
                 if (tick % 20 == 0)
                     Console.WriteLine($"{tick * step.TotalSeconds:0}s  {locationManager.Location:0.0}m  signals: {string.Join(" ", sectionManager.Sections.Select(section => section.CurrentSignalIndex))}");
