@@ -165,7 +165,8 @@ namespace TimedSignalController
 
                     if (enableindicator == true && TextureHandle.HasEnoughTimePassed(10))
                     {
-                        GDIHelper.Graphics.DrawImage(Image.FromFile(Path.Combine(dllParentPath, "indicator.png")), 0, 0, this.indicator_tx.Width, this.indicator_tx.Height);
+                        using (Image indicator_bg = Image.FromFile(Path.Combine(dllParentPath, "indicator.png")))
+                            GDIHelper.Graphics.DrawImage(indicator_bg, 0, 0, this.indicator_tx.Width, this.indicator_tx.Height);
                         if (sectionTimer < SetValue * 1000)
                         {
                             indicator_message = ((int)(SetValue - sectionTimer / 1000) + 1).ToString();
@@ -175,8 +176,9 @@ namespace TimedSignalController
                             indicator_message = "";
                         }
 
-                        GDIHelper.Graphics.DrawString(indicator_message
-                            , new Font(SystemFonts.DefaultFont.FontFamily, 50, GraphicsUnit.Pixel), Brushes.Red, 0, 0);
+                        using (Font indicator_font = new Font(SystemFonts.DefaultFont.FontFamily, 50, GraphicsUnit.Pixel))
+                            GDIHelper.Graphics.DrawString(indicator_message
+                                , indicator_font, Brushes.Red, 0, 0);
                         TextureHandle.Update(GDIHelper);
                     }
                 }
