@@ -7,16 +7,16 @@ namespace AtsEx.Extensions.SignalPatch
 {
     public interface ISignalPatchFactory
     {
-        SignalPatch Patch(string name, SectionManager sectionManager, Section target, Func<int, int> factory);
+        SignalPatch Patch(string name, SectionManager sectionManager, Section target, Func<int, int> converter);
     }
 
     public class SignalPatchFactory : ISignalPatchFactory
     {
-        public SignalPatch Patch(string name, SectionManager sectionManager, Section target, Func<int, int> factory) => new SignalPatch(target, factory);
+        public SignalPatch Patch(string name, SectionManager sectionManager, Section target, Func<int, int> converter) => new SignalPatch(target, converter);
     }
 
     public class SignalPatch
     {
-        internal SignalPatch(Section target, Func<int, int> factory) { target.Patch = factory; }
+        internal SignalPatch(Section target, Func<int, int> converter) { target.Patch = converter; }
     }
 }
